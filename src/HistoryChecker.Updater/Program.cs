@@ -163,9 +163,9 @@ internal static class Program
     private static async Task<ReleaseManifest?> LoadManifestAsync(HttpClient http)
     {
         using HttpResponseMessage response = await http.GetAsync(
-            $"{ManifestUrl}?t={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}");
+            $"{Environment.GetEnvironmentVariable("HISTORY_CHECKER_MANIFEST_URL") ?? ManifestUrl}?t={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}");
         response.EnsureSuccessStatusCode();
-        await using Stream stream = await response.Content.ReadAsStreamAsync();
+        using Stream stream = await response.Content.ReadAsStreamAsync();
         return await JsonSerializer.DeserializeAsync<ReleaseManifest>(stream);
     }
 
@@ -183,7 +183,7 @@ internal static class Program
         {
             await DownloadVerifiedAsync(http, manifest, url, archive, window.ReportDownload);
             window.SetState("VERIFYING", "Package verified. Preparing files...", 82, true);
-            ZipFile.ExtractToDirectory(archive, extracted, true);
+            ZipFile.ExtractToDirectory(archive, extracted);
             string? source = Directory.EnumerateFiles(extracted, "HistoryChecker.Alpha.exe", SearchOption.AllDirectories)
                 .Select(Path.GetDirectoryName).FirstOrDefault();
             if (source is null)
@@ -229,8 +229,8 @@ internal static class Program
         using HttpResponseMessage response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
         response.EnsureSuccessStatusCode();
         long? total = response.Content.Headers.ContentLength;
-        await using (Stream input = await response.Content.ReadAsStreamAsync())
-        await using (FileStream output = new(destination, FileMode.Create, FileAccess.Write, FileShare.None, 128 * 1024, true))
+        using (Stream input = await response.Content.ReadAsStreamAsync())
+        using (FileStream output = new(destination, FileMode.Create, FileAccess.Write, FileShare.None, 128 * 1024, true))
         {
             byte[] buffer = new byte[128 * 1024];
             long received = 0;
@@ -246,7 +246,7 @@ internal static class Program
         string fileName = Path.GetFileName(new Uri(url).AbsolutePath);
         if (!manifest.Sha256.TryGetValue(fileName, out var expected) || string.IsNullOrWhiteSpace(expected))
             throw new InvalidOperationException($"The checksum for {fileName} is missing.");
-        await using FileStream file = File.OpenRead(destination);
+        using FileStream file = File.OpenRead(destination);
         string actual = Convert.ToHexString(await SHA256.HashDataAsync(file)).ToLowerInvariant();
         if (!actual.Equals(expected, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("The downloaded update failed SHA-256 verification.");
