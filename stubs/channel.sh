@@ -14,7 +14,6 @@ trap 'rm -rf "$build"' EXIT
 
 dotnet build "$root/stubs/HistoryChecker.Alpha" -nologo -v q -p:Version="$version" -o "$build/app" >&2
 package="HistoryChecker.Alpha-$version-win-x64.zip"
-rm -f "$folder/$package"
 (cd "$build/app" && python3 -m zipfile -c "$folder/$package" *)
 downloads="\"win-x64-update\": \"$url/$package\""
 sha256="\"$package\": \"$(sha256sum "$folder/$package" | cut -d' ' -f1)\""

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
@@ -16,6 +15,7 @@ public sealed class LauncherJobTests : IClassFixture<Channel>, IDisposable
     private readonly string _launcher;
     private readonly string _app;
     private readonly string _noLauncher;
+    private readonly string _upToDate;
     private Process? _process;
 
     public LauncherJobTests(Channel channel)
@@ -28,17 +28,18 @@ public sealed class LauncherJobTests : IClassFixture<Channel>, IDisposable
         Copy(build, Path.GetDirectoryName(_launcher)!);
         Copy(channel.InstalledApp, _app);
         _noLauncher = channel.Manifest.Replace("\"launcherVersion\": \"9.0.0\"", "\"launcherVersion\": \"\"");
+        _upToDate = _noLauncher.Replace("\"version\": \"1.0.0-alpha.2\"", "\"version\": \"1.0.0-alpha.1\"");
     }
 
-    private string Started => File.Exists(Path.Combine(_app, "started.txt")) ? File.ReadAllText(Path.Combine(_app, "started.txt")) : "";
-    private string Log => File.Exists(Path.Combine(_dir, "HistoryChecker", "launcher.log")) ? File.ReadAllText(Path.Combine(_dir, "HistoryChecker", "launcher.log")) : "";
+    private string Started => ReadOrEmpty(Path.Combine(_app, "started.txt"));
+    private string Log => ReadOrEmpty(Path.Combine(_dir, "HistoryChecker", "launcher.log"));
     private byte[] InstalledExe => File.ReadAllBytes(Path.Combine(_app, "HistoryChecker.Alpha.exe"));
     private byte[] OldExe => File.ReadAllBytes(Path.Combine(_channel.InstalledApp, "HistoryChecker.Alpha.exe"));
 
     [Fact]
     public void Up_to_date_starts_the_installed_app()
     {
-        _channel.Publish(_noLauncher.Replace("\"version\": \"1.0.0-alpha.2\"", "\"version\": \"1.0.0-alpha.1\""));
+        _channel.Publish(_upToDate);
         Launch();
         WaitFor(() => Started.Contains("History Checker 1.0.0-alpha.1 started") && _process!.HasExited);
         Assert.Equal(OldExe, InstalledExe);
@@ -92,7 +93,7 @@ public sealed class LauncherJobTests : IClassFixture<Channel>, IDisposable
     public void Leftover_staged_launcher_is_deleted_at_start()
     {
         File.WriteAllText(_launcher + ".new", "stale");
-        _channel.Publish(_noLauncher.Replace("\"version\": \"1.0.0-alpha.2\"", "\"version\": \"1.0.0-alpha.1\""));
+        _channel.Publish(_upToDate);
         Launch();
         WaitFor(() => _process!.HasExited);
         Assert.False(File.Exists(_launcher + ".new"));
@@ -130,6 +131,8 @@ public sealed class LauncherJobTests : IClassFixture<Channel>, IDisposable
             Thread.Sleep(500);
         }
     }
+
+    private static string ReadOrEmpty(string path) => File.Exists(path) ? File.ReadAllText(path) : "";
 
     private static void Copy(string source, string destination)
     {
