@@ -197,7 +197,7 @@ internal static class Program
             try
             {
                 Directory.Move(next, appDirectory);
-                if (Directory.Exists(backup)) Directory.Delete(backup, true);
+                TryDeleteDirectory(backup);
             }
             catch
             {

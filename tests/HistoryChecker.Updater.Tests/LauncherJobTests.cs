@@ -63,9 +63,12 @@ public sealed class LauncherJobTests : IClassFixture<Channel>, IDisposable
     [Fact]
     public void Update_flag_installs_the_newer_app_and_starts_it()
     {
+        // A user's file named in Latin-1, which mono can't delete: removing the old version fails after the swap.
+        Channel.Start("bash", $"-c \"touch '{_app}'/caf$'\\xe9'.txt\"").WaitForExit();
         _channel.Publish(_noLauncher);
         Launch("--update");
-        WaitFor(() => Started.Contains("History Checker 1.0.0-alpha.2 started"));
+        WaitFor(() => Started.Contains("History Checker 1.0.0-alpha.2 started") || Log.Contains("Update failed"));
+        Assert.Contains("History Checker 1.0.0-alpha.2 started", Started);
         Assert.NotEqual(OldExe, InstalledExe);
     }
 
@@ -145,6 +148,6 @@ public sealed class LauncherJobTests : IClassFixture<Channel>, IDisposable
     {
         if (_process is { HasExited: false }) _process.Kill();
         Thread.Sleep(500);
-        try { Directory.Delete(_dir, true); } catch (IOException) { }
+        Channel.Start("rm", $"-rf \"{_dir}\"").WaitForExit();
     }
 }
