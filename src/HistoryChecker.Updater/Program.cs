@@ -295,12 +295,12 @@ internal static class Program
 
     internal static (Version Version, int Rank, int Build) Parse(string value)
     {
-        string[] prerelease = value.TrimStart('v').Split('-', 2);
-        _ = Version.TryParse(prerelease[0], out Version? version);
+        string[] coreAndPrerelease = value.TrimStart('v').Split('-', 2);
+        _ = Version.TryParse(coreAndPrerelease[0], out Version? version);
         int rank = 3, build = 0;
-        if (prerelease.Length == 2)
+        if (coreAndPrerelease.Length == 2)
         {
-            string[] parts = prerelease[1].Split('.', StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = coreAndPrerelease[1].Split('.', StringSplitOptions.RemoveEmptyEntries);
             rank = parts[0].ToLowerInvariant() switch { "alpha" => 0, "beta" => 1, "rc" => 2, _ => 0 };
             if (parts.Length > 1) _ = int.TryParse(parts[^1], out build);
         }
