@@ -103,7 +103,7 @@ public sealed class LauncherJobTests : IClassFixture<Channel>, IDisposable
     }
 
     [Fact]
-    public void Manifest_gaps_fail_with_their_own_message()
+    public void Missing_package_or_checksum_fails_with_its_own_message()
     {
         _channel.Publish(_noLauncher.Replace("win-x64-update", "win-x64-other"));
         Launch("--update");
